@@ -269,7 +269,6 @@ namespace Impexpdata.Core
             if (sb.Length > 0)
                 try
                 {
-                    var dirPath = Path.GetDirectoryName(filePath);
                     if (Path.IsPathRooted(filePath) && !Directory.Exists(Path.GetDirectoryName(filePath)))
                         Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                     File.WriteAllText(filePath, sb.ToString());
