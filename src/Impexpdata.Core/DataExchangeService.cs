@@ -113,8 +113,7 @@ namespace Impexpdata.Core
             if (items.Length != 0)
             {
                 int customerId;
-                var parseResult = int.TryParse(items[0], out customerId);
-                if (!parseResult)
+                if (!int.TryParse(items[0], out customerId))
                     errors.Add("Customer ID is invalid.");
             }
 
@@ -188,8 +187,7 @@ namespace Impexpdata.Core
                         if (items.Length >= 4)
                         {
                             int codeId;
-                            var parsed = int.TryParse(items[3], out codeId);
-                            if (parsed)
+                            if (int.TryParse(items[3], out codeId))
                                 customerInfo.CodeId = codeId;
                         }
 
