@@ -267,8 +267,9 @@ namespace Impexpdata.Core
             if (sb.Length > 0)
                 try
                 {
-                    if (Path.IsPathRooted(filePath) && !Directory.Exists(Path.GetDirectoryName(filePath)))
-                        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                    var dirPath = Path.GetDirectoryName(filePath);
+                    if (Path.IsPathRooted(filePath) && !Directory.Exists(dirPath))
+                        Directory.CreateDirectory(dirPath);
                     File.WriteAllText(filePath, sb.ToString());
                     foreach (var customerInfo in customers)
                     {
